@@ -1,0 +1,14 @@
+/*
+ * Reads a 64-bit operand and pushes it as a double constant.
+ */
+using System;
+
+public partial class CodeEmitter
+{
+    private void EmitDoubleConstant()
+    {
+        long bits = reader.ReadInt644();
+        // The bits are reinterpreted unchanged, not converted numerically.
+        writer.Push(new CodeEmitter.DoubleValue(BitConverter.Int64BitsToDouble(bits)));
+    }
+}
