@@ -180,7 +180,7 @@ public partial class CodeEmitter
             return this.handles.Peek();
         }
 
-        private EvalStack<nint> handles;
+        private EvalStack<nint> handles = new EvalStack<nint>();
     }
 
     private sealed partial class LongValue : ValueBase

@@ -16,11 +16,11 @@ namespace TrgameTool
     /// </summary>
     public class BlockHasher
     {
-        byte[] buffer;
+        byte[] buffer = new byte[64];
         /// <summary>
         /// Message schedule for ProcessBlock, which fills entries 0 to 79.
         /// </summary>
-        uint[] words;
+        uint[] words = new uint[80];
         /// <summary>
         /// Total bytes fed so far; Final multiplies it by 8 to get the bit length.
         /// </summary>
@@ -28,7 +28,7 @@ namespace TrgameTool
         /// <summary>
         /// Five 32-bit chaining words that each block adds into.
         /// </summary>
-        uint[] state;
+        uint[] state = new uint[5];
         int bufferPosition;
 
         public void Update(byte[] data)
