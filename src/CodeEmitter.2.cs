@@ -9,6 +9,7 @@
  * that the full product did not fit.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -152,7 +153,7 @@ public partial class CodeEmitter
         /// </summary>
         public void FreeAll()
         {
-            while (!(this.handles.GetCount() == 0))
+            while (this.handles.Count != 0)
             {
                 Marshal.FreeHGlobal(this.handles.Pop());
             }
@@ -160,7 +161,7 @@ public partial class CodeEmitter
 
         public void AddHandle(nint handle)
         {
-            this.handles.Add(handle);
+            this.handles.Push(handle);
         }
 
         /// <summary>
@@ -168,7 +169,7 @@ public partial class CodeEmitter
         /// </summary>
         public override void Bind(object size)
         {
-            this.handles.Add(Marshal.AllocHGlobal((nint)size));
+            this.handles.Push(Marshal.AllocHGlobal((nint)size));
         }
 
         /// <summary>
@@ -180,7 +181,7 @@ public partial class CodeEmitter
             return this.handles.Peek();
         }
 
-        private EvalStack<nint> handles = new EvalStack<nint>();
+        private Stack<nint> handles = new Stack<nint>();
     }
 
     private sealed partial class LongValue : ValueBase

@@ -7,7 +7,7 @@ public partial class CodeEmitter
 {
     private void EmitDoubleConstant()
     {
-        long bits = reader.ReadInt644();
+        long bits = reader.ReadInt64();
         // The bits are reinterpreted unchanged, not converted numerically.
         writer.Push(new CodeEmitter.DoubleValue(BitConverter.Int64BitsToDouble(bits)));
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
@@ -141,11 +142,11 @@ public class CodeEmitterTests
         var added = Marshal.AllocHGlobal(8);
         Call(scope, "AddHandle", added);
         Assert.Equal(added, Call(scope, "GetTarget"));
-        Assert.Equal(2, Call(handles, "GetCount"));
+        Assert.Equal(2, ((ICollection)handles).Count);
 
         Call(scope, "FreeAll");
-        Assert.Equal(0, Call(handles, "GetCount"));
+        Assert.Equal(0, ((ICollection)handles).Count);
         Call(scope, "FreeAll");
-        Assert.Equal(0, Call(handles, "GetCount"));
+        Assert.Equal(0, ((ICollection)handles).Count);
     }
 }
