@@ -53,7 +53,7 @@ public partial class CodeEmitter
                     return new BoolValue(Convert.ToBoolean(value));
 
                 case TypeCode.Char:
-                    return new CharAccessor(Convert.ToChar(value));
+                    return new CharValue(Convert.ToChar(value));
 
                 case TypeCode.SByte:
                     return new SByteValue(Convert.ToSByte(value));
@@ -65,13 +65,13 @@ public partial class CodeEmitter
                     return new ShortValue(Convert.ToInt16(value));
 
                 case TypeCode.UInt16:
-                    return new ShortValue2(Convert.ToUInt16(value));
+                    return new UInt16Value(Convert.ToUInt16(value));
 
                 case TypeCode.Int32:
                     return new IntValue(Convert.ToInt32(value));
 
                 case TypeCode.UInt32:
-                    return new UInt32Accessor(Convert.ToUInt32(value));
+                    return new UInt32Value(Convert.ToUInt32(value));
 
                 case TypeCode.Int64:
                     return new LongValue(Convert.ToInt64(value));
@@ -90,11 +90,11 @@ public partial class CodeEmitter
             // stay above the IsValueType test, which would also match them.
             if (type == typeof(nint))
             {
-                return new OperandFactory((nint)value);
+                return new IntPtrValue((nint)value);
             }
             if (type == typeof(nuint))
             {
-                return new PointerValue((nuint)value);
+                return new UIntPtrValue((nuint)value);
             }
             if (type == typeof(FieldNode))
             {
@@ -114,13 +114,13 @@ public partial class CodeEmitter
             }
             if (type.IsValueType)
             {
-                return new BoxedValueAccessor(type, value);
+                return new BoxedValue(type, value);
             }
             // Pointer types are not value types. Their boxed form is a System.Reflection.Pointer,
             // which Pointer.Unbox turns back into a raw address.
             if (type.IsPointer)
             {
-                return new OperandFactory(new IntPtr(Pointer.Unbox(value)));
+                return new IntPtrValue(new IntPtr(Pointer.Unbox(value)));
             }
             // Every remaining reference type, including a null value, is wrapped as a plain
             // object.
@@ -292,7 +292,7 @@ public partial class CodeEmitter
             return (float)this.longValue;
         }
 
-        public override Operand CreateWrapper()
+        public override Operand Clone()
         {
             return new LongValue(this.longValue);
         }

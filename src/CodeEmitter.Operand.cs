@@ -2,7 +2,7 @@
  * The operand classes that ConvertValue picks by type, the 64-bit LongValue they share their
  * base with, the TaggedValue that the LongValue operations return and the ValueAccumulator that
  * forms their 128-bit products. Every operand holds its value: GetValue gives it back, SetValue
- * converts a new one to the held type, CreateWrapper copies it, and the numeric reads give it as
+ * converts a new one to the held type, Clone copies it, and the numeric reads give it as
  * their type, narrowing the way LongValue does.
  */
 using System;
@@ -16,7 +16,7 @@ public partial class CodeEmitter
 
         public abstract void SetValue(object value);
 
-        public abstract Operand CreateWrapper();
+        public abstract Operand Clone();
 
         /// <summary>
         /// Convert.ToInt64 of the held value; the integer reads below narrow this.
@@ -63,7 +63,7 @@ public partial class CodeEmitter
 
         public override void SetValue(object value) => this.value = ConvertValue(value is Operand operand ? operand.GetValue() : value, this.type).GetValue();
 
-        public override Operand CreateWrapper()
+        public override Operand Clone()
         {
             return (Operand)this.MemberwiseClone();
         }
@@ -87,9 +87,9 @@ public partial class CodeEmitter
         }
     }
 
-    private sealed class CharAccessor : ValueBase
+    private sealed class CharValue : ValueBase
     {
-        public CharAccessor(char value) : base(value, typeof(char))
+        public CharValue(char value) : base(value, typeof(char))
         {
         }
     }
@@ -115,9 +115,9 @@ public partial class CodeEmitter
         }
     }
 
-    private sealed class ShortValue2 : ValueBase
+    private sealed class UInt16Value : ValueBase
     {
-        public ShortValue2(ushort value) : base(value, typeof(ushort))
+        public UInt16Value(ushort value) : base(value, typeof(ushort))
         {
         }
     }
@@ -129,9 +129,9 @@ public partial class CodeEmitter
         }
     }
 
-    private sealed class UInt32Accessor : ValueBase
+    private sealed class UInt32Value : ValueBase
     {
-        public UInt32Accessor(uint value) : base(value, typeof(uint))
+        public UInt32Value(uint value) : base(value, typeof(uint))
         {
         }
     }
@@ -174,32 +174,32 @@ public partial class CodeEmitter
     /// <summary>
     /// A native-sized signed value; FieldNode and NativeHandleValue hold one too.
     /// </summary>
-    private class OperandFactory : ValueBase
+    private class IntPtrValue : ValueBase
     {
-        public OperandFactory(nint value) : base(value, typeof(nint))
+        public IntPtrValue(nint value) : base(value, typeof(nint))
         {
         }
 
         public override long AsInt64() => (nint)this.GetValue();
     }
 
-    private sealed class FieldNode : OperandFactory
+    private sealed class FieldNode : IntPtrValue
     {
         public FieldNode(nint value) : base(value)
         {
         }
     }
 
-    private sealed class NativeHandleValue : OperandFactory
+    private sealed class NativeHandleValue : IntPtrValue
     {
         public NativeHandleValue(nint value) : base(value)
         {
         }
     }
 
-    private sealed class PointerValue : ValueBase
+    private sealed class UIntPtrValue : ValueBase
     {
-        public PointerValue(nuint value) : base(value, typeof(nuint))
+        public UIntPtrValue(nuint value) : base(value, typeof(nuint))
         {
         }
 
@@ -210,9 +210,9 @@ public partial class CodeEmitter
         public override double AsDouble() => this.AsUInt64();
     }
 
-    private sealed class BoxedValueAccessor : ValueBase
+    private sealed class BoxedValue : ValueBase
     {
-        public BoxedValueAccessor(Type type, object value) : base(value, type)
+        public BoxedValue(Type type, object value) : base(value, type)
         {
         }
     }
@@ -269,9 +269,9 @@ public partial class CodeEmitter
 
         public override void SetValue(object value) => this.operand.SetValue(value);
 
-        public override Operand CreateWrapper()
+        public override Operand Clone()
         {
-            return new TaggedValue(this.operand.CreateWrapper(), this.tag);
+            return new TaggedValue(this.operand.Clone(), this.tag);
         }
 
         private readonly Operand operand;

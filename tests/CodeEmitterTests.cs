@@ -52,9 +52,9 @@ public class CodeEmitterTests
         {
             (Convert(7, typeof(int)), "IntValue", (object)7),
             (Convert(1, typeof(Color)), "EnumValue", Color.Green),
-            (Convert(point, typeof(Point)), "BoxedValueAccessor", point),
+            (Convert(point, typeof(Point)), "BoxedValue", point),
             (Convert(null, typeof(string)), "ObjectValue", null),
-            (Convert(new IntPtr(5), typeof(IntPtr)), "OperandFactory", new IntPtr(5)),
+            (Convert(new IntPtr(5), typeof(IntPtr)), "IntPtrValue", new IntPtr(5)),
         };
         foreach (var (operand, name, value) in cases)
         {
@@ -76,7 +76,7 @@ public class CodeEmitterTests
         Assert.Equal(2L, Call(target, "GetValue"));
 
         var original = Convert(4, typeof(int));
-        var copy = Call(original, "CreateWrapper");
+        var copy = Call(original, "Clone");
         Call(copy, "SetValue", (object)null);
         Assert.Equal(0, Call(copy, "GetValue"));
         Assert.Equal(4, Call(original, "GetValue"));
