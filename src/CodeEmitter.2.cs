@@ -191,7 +191,7 @@ public partial class CodeEmitter
         /// is nonzero exactly when ProductHigh is nonzero. For example, 2^32 times 2^32 has a low
         /// half of 0 and a high half of 1, so the result is tagged.
         /// </summary>
-        public static Operand SubtractUnsigned(Operand left, Operand right)
+        public static Operand MultiplyUnsigned(Operand left, Operand right)
         {
             ValueAccumulator accumulator = new ValueAccumulator();
             ulong leftValue = left.AsUInt64();
@@ -210,7 +210,7 @@ public partial class CodeEmitter
             return new LongValue(num / num2);
         }
 
-        public static Operand AddUnsigned(Operand left, Operand right)
+        public static Operand MultiplyUnsigned2(Operand left, Operand right)
         {
             ulong leftValue = left.AsUInt64();
             ulong rightValue = right.AsUInt64();
@@ -236,7 +236,7 @@ public partial class CodeEmitter
             return new TaggedValue(new LongValue((long)accumulator.ProductLow), ((long)accumulator.ProductHigh != signExtension) ? -2052283082 : 0);
         }
 
-        public static Operand Subtract(Operand left, Operand right)
+        public static Operand Multiply2(Operand left, Operand right)
         {
             long leftValue = left.AsInt64();
             long rightValue = right.AsInt64();
@@ -246,7 +246,7 @@ public partial class CodeEmitter
             return new TaggedValue(new LongValue((long)accumulator.ProductLow), ((long)accumulator.ProductHigh != signExtension) ? 1049064928 : 0);
         }
 
-        public static Operand Remainder(Operand left, Operand right)
+        public static Operand MultiplyUnsigned3(Operand left, Operand right)
         {
             ulong leftValue = left.AsUInt64();
             ulong rightValue = right.AsUInt64();
@@ -308,7 +308,7 @@ public partial class CodeEmitter
             return (ushort)this.longValue;
         }
 
-        public static Operand BitwiseAnd(Operand left, Operand right)
+        public static Operand MultiplyUnsigned4(Operand left, Operand right)
         {
             ulong leftValue = left.AsUInt64();
             ulong rightValue = right.AsUInt64();

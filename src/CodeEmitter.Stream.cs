@@ -1,6 +1,6 @@
 /*
  * Creates a CodeEmitter over a code stream: the reader that the handlers take operands from and
- * the writer, the evaluation stack they push onto. Also holds the base of ExecutionScope.
+ * the evaluation stack they push onto. Also holds the base of ExecutionScope.
  */
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +14,7 @@ public partial class CodeEmitter
 
     private readonly BinaryReader reader;
 
-    private readonly Stack<Operand> writer = new Stack<Operand>();
+    private readonly Stack<Operand> stack = new Stack<Operand>();
 
     private abstract class BufferStoreBase
     {

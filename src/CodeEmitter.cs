@@ -9,6 +9,6 @@ public partial class CodeEmitter
     {
         long bits = reader.ReadInt64();
         // The bits are reinterpreted unchanged, not converted numerically.
-        writer.Push(new CodeEmitter.DoubleValue(BitConverter.Int64BitsToDouble(bits)));
+        stack.Push(new CodeEmitter.DoubleValue(BitConverter.Int64BitsToDouble(bits)));
     }
 }

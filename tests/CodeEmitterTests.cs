@@ -83,11 +83,11 @@ public class CodeEmitterTests
     }
 
     [Theory]
-    [InlineData("SubtractUnsigned", 1L << 32, 1L << 32, 0L, -1525883513)]
+    [InlineData("MultiplyUnsigned", 1L << 32, 1L << 32, 0L, -1525883513)]
     [InlineData("Multiply", -1L, 1L, -1L, 0)]
     [InlineData("Multiply", long.MaxValue, 2L, -2L, -2052283082)]
-    [InlineData("Subtract", long.MinValue, -1L, long.MinValue, 1049064928)]
-    [InlineData("Remainder", -1L, -1L, 1L, -2103721580)]
+    [InlineData("Multiply2", long.MinValue, -1L, long.MinValue, 1049064928)]
+    [InlineData("MultiplyUnsigned3", -1L, -1L, 1L, -2103721580)]
     public void ProductsKeepTheLowHalfAndTagAnOverflow(string operation, long left, long right, long low, int tag)
     {
         var result = Call(Nested("LongValue"), operation, Long(left), Long(right));
@@ -122,7 +122,7 @@ public class CodeEmitterTests
         code.Write(BitConverter.GetBytes(-0.0), 0, 8);
         code.Position = 0;
         var emitter = new CodeEmitter(code);
-        var stack = Field(emitter, "writer");
+        var stack = Field(emitter, "stack");
 
         Call(emitter, "EmitDoubleConstant");
         Assert.Equal(1.5, Call(Call(stack, "Peek"), "GetValue"));
