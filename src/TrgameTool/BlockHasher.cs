@@ -37,7 +37,7 @@ namespace TrgameTool
         }
         private void ProcessBlock()
         {
-            uint d00, d01, d02, d03, d04, d15;
+            uint a, b, c, d, e, temp;
             int i;
             for (i = 0; i < 16; i++)
             {
@@ -46,44 +46,44 @@ namespace TrgameTool
             }
             for (i = 16; i < 80; i++)
             {
-                d00 = words[i - 3] ^ words[i - 8] ^ words[i - 14] ^ words[i - 16];
+                temp = words[i - 3] ^ words[i - 8] ^ words[i - 14] ^ words[i - 16];
                 // Rotates the XOR left by one bit.
-                words[i] = (d00 << 1) | (d00 >> 31);
+                words[i] = (temp << 1) | (temp >> 31);
             }
 
-            d00 = state[0];
-            d01 = state[1];
-            d02 = state[2];
-            d03 = state[3];
-            d04 = state[4];
+            a = state[0];
+            b = state[1];
+            c = state[2];
+            d = state[3];
+            e = state[4];
             for (i = 0; i < 80; i++)
             {
                 // Each round rotates the first word left by five and adds the fifth word and the
                 // schedule entry; the 20-round band picks the mixing function and constant.
-                d15 = (d00 << 5 | d00 >> 27) + d04 + words[i];
+                temp = (a << 5 | a >> 27) + e + words[i];
                 if (i < 20)
-                    d15 += ((d01 & d02) | (~d01 & d03)) + 0x5a827999;
+                    temp += ((b & c) | (~b & d)) + 0x5a827999;
                 else if (i < 40)
-                    d15 += (d01 ^ d02 ^ d03) + 0x6ed9eba1;
+                    temp += (b ^ c ^ d) + 0x6ed9eba1;
                 else if (i < 60)
-                    d15 += ((d01 & d02) | (d01 & d03) | (d02 & d03)) + 0x8f1bbcdc;
+                    temp += ((b & c) | (b & d) | (c & d)) + 0x8f1bbcdc;
                 else
-                    d15 += (d01 ^ d02 ^ d03) + 0xca62c1d6;
-                d04 = d03;
-                d03 = d02;
+                    temp += (b ^ c ^ d) + 0xca62c1d6;
+                e = d;
+                d = c;
                 // Rotates left by 30 while shifting the working words along.
-                d02 = d01 << 30 | d01 >> 2;
-                d01 = d00;
-                d00 = d15;
+                c = b << 30 | b >> 2;
+                b = a;
+                a = temp;
             }
 
             // Wrapping uint addition folds the block into the state; resetting bufferPosition lets
             // Update refill from slot zero.
-            state[0] += d00;
-            state[1] += d01;
-            state[2] += d02;
-            state[3] += d03;
-            state[4] += d04;
+            state[0] += a;
+            state[1] += b;
+            state[2] += c;
+            state[3] += d;
+            state[4] += e;
             bufferPosition = 0;
         }
         public void Update(byte[] data, int offset, int count)
