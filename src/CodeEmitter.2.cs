@@ -25,7 +25,7 @@ public partial class CodeEmitter
         /// </summary>
         static Operand()
         {
-            ConvertMethod = typeof(Operand).GetMethods().Where(new Func<MethodInfo, bool>(Operand.IsPointerMethod)).FirstOrDefault<MethodInfo>();
+            ConvertMethod = typeof(Operand).GetMethods().Where(IsPointerMethod).FirstOrDefault();
             PointerSize = IntPtr.Size;
         }
 
@@ -132,13 +132,11 @@ public partial class CodeEmitter
         /// </summary>
         private static unsafe bool IsPointerMethod(MethodInfo method)
         {
-            int length = method.GetParameters().Length;
-            if (length != 2)
+            if (method.GetParameters().Length != 2)
             {
                 return false;
             }
-            ParameterInfo parameterInfo = method.GetParameters()[0];
-            return parameterInfo.ParameterType == typeof(void*);
+            return method.GetParameters()[0].ParameterType == typeof(void*);
         }
     }
 
@@ -194,9 +192,7 @@ public partial class CodeEmitter
         public static Operand MultiplyUnsigned(Operand left, Operand right)
         {
             ValueAccumulator accumulator = new ValueAccumulator();
-            ulong leftValue = left.AsUInt64();
-            ulong rightValue = right.AsUInt64();
-            accumulator.MultiplyUnsigned(leftValue, rightValue);
+            accumulator.MultiplyUnsigned(left.AsUInt64(), right.AsUInt64());
             return new TaggedValue(new LongValue((long)accumulator.ProductLow), (accumulator.ProductHigh != 0UL) ? -1525883513 : 0);
         }
 
@@ -205,17 +201,13 @@ public partial class CodeEmitter
         /// </summary>
         public static Operand Divide(Operand left, Operand right)
         {
-            long num = left.AsInt64();
-            long num2 = right.AsInt64();
-            return new LongValue(num / num2);
+            return new LongValue(left.AsInt64() / right.AsInt64());
         }
 
         public static Operand MultiplyUnsigned2(Operand left, Operand right)
         {
-            ulong leftValue = left.AsUInt64();
-            ulong rightValue = right.AsUInt64();
             ValueAccumulator accumulator = new ValueAccumulator();
-            accumulator.MultiplyUnsigned(leftValue, rightValue);
+            accumulator.MultiplyUnsigned(left.AsUInt64(), right.AsUInt64());
             return new TaggedValue(new LongValue((long)accumulator.ProductLow), (accumulator.ProductHigh != 0UL) ? -217501653 : 0);
         }
 
@@ -225,10 +217,8 @@ public partial class CodeEmitter
         /// </summary>
         public static Operand Multiply(Operand left, Operand right)
         {
-            long leftValue = left.AsInt64();
-            long rightValue = right.AsInt64();
             ValueAccumulator accumulator = new ValueAccumulator();
-            accumulator.MultiplySigned(leftValue, rightValue);
+            accumulator.MultiplySigned(left.AsInt64(), right.AsInt64());
             // For -1 times 1 the low half is all ones and negative, and the high half is -1,
             // matching signExtension, so no tag is set. Comparing the high half with 0 would flag
             // it wrongly.
@@ -238,20 +228,16 @@ public partial class CodeEmitter
 
         public static Operand Multiply2(Operand left, Operand right)
         {
-            long leftValue = left.AsInt64();
-            long rightValue = right.AsInt64();
             ValueAccumulator accumulator = new ValueAccumulator();
-            accumulator.MultiplySigned(leftValue, rightValue);
+            accumulator.MultiplySigned(left.AsInt64(), right.AsInt64());
             long signExtension = ((long)accumulator.ProductLow < 0L) ? -1L : 0L;
             return new TaggedValue(new LongValue((long)accumulator.ProductLow), ((long)accumulator.ProductHigh != signExtension) ? 1049064928 : 0);
         }
 
         public static Operand MultiplyUnsigned3(Operand left, Operand right)
         {
-            ulong leftValue = left.AsUInt64();
-            ulong rightValue = right.AsUInt64();
             ValueAccumulator accumulator = new ValueAccumulator();
-            accumulator.MultiplyUnsigned(leftValue, rightValue);
+            accumulator.MultiplyUnsigned(left.AsUInt64(), right.AsUInt64());
             return new TaggedValue(new LongValue((long)accumulator.ProductLow), (accumulator.ProductHigh != 0UL) ? -2103721580 : 0);
         }
 
@@ -276,7 +262,7 @@ public partial class CodeEmitter
 
         public override double AsDouble()
         {
-            return (double)this.longValue;
+            return this.longValue;
         }
 
         /// <summary>
@@ -289,7 +275,7 @@ public partial class CodeEmitter
 
         public override float AsSingle()
         {
-            return (float)this.longValue;
+            return this.longValue;
         }
 
         public override Operand Clone()
@@ -310,10 +296,8 @@ public partial class CodeEmitter
 
         public static Operand MultiplyUnsigned4(Operand left, Operand right)
         {
-            ulong leftValue = left.AsUInt64();
-            ulong rightValue = right.AsUInt64();
             ValueAccumulator accumulator = new ValueAccumulator();
-            accumulator.MultiplyUnsigned(leftValue, rightValue);
+            accumulator.MultiplyUnsigned(left.AsUInt64(), right.AsUInt64());
             return new TaggedValue(new LongValue((long)accumulator.ProductLow), (accumulator.ProductHigh != 0UL) ? -401082846 : 0);
         }
 

@@ -7,8 +7,7 @@ public partial class CodeEmitter
 {
     private void EmitDoubleConstant()
     {
-        long bits = reader.ReadInt64();
         // The bits are reinterpreted unchanged, not converted numerically.
-        stack.Push(new CodeEmitter.DoubleValue(BitConverter.Int64BitsToDouble(bits)));
+        stack.Push(new DoubleValue(BitConverter.Int64BitsToDouble(reader.ReadInt64())));
     }
 }
