@@ -145,8 +145,8 @@ public class CodeEmitterTests
         Assert.Equal(2, ((ICollection)handles).Count);
 
         Call(scope, "FreeAll");
-        Assert.Equal(0, ((ICollection)handles).Count);
+        Assert.Empty((ICollection)handles);
         Call(scope, "FreeAll");
-        Assert.Equal(0, ((ICollection)handles).Count);
+        Assert.Empty((ICollection)handles);
     }
 }
